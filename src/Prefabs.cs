@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System;
-using DvergrSorter.Translations;
 using HarmonyLib;
 using UnityEngine;
 using static DvergrSorter.DvergrSorterPlugin;
