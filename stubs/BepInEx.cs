@@ -78,7 +78,7 @@ namespace BepInEx.Logging
         void Log(string level, object data)
         {
             string line = $"[{level,-7}:{SourceName,10}] {data}";
-            Console.WriteLine(line);
+            Game.Print(line);
             File.AppendAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"), line + Environment.NewLine);
         }
     }

@@ -52,8 +52,8 @@ internal class Content
         c.Cost(c.Make("Player_tombstone", "$piece_tombstone", new Vector3(0.8f, 1f, 0.5f), PieceLayer, typeof(TombStone), typeof(Container)), null);
         Storage(c.Others.Last(), "$piece_tombstone", 8, 4);
 
-        GameObject cart = c.Make("Cart", null, new Vector3(1.5f, 1f, 3f), LayerMask.NameToLayer("vehicle"), typeof(Vagon), typeof(Rigidbody));
-        Storage(Child(cart, "Container").AddComponent<Container>(), "$tool_cart", 6, 3).m_wagon = cart.GetComponent<Vagon>();
+        GameObject cart = c.Make("Cart", "$tool_cart", new Vector3(1.5f, 1f, 3f), LayerMask.NameToLayer("vehicle"), typeof(Vagon), typeof(Rigidbody), typeof(Container));
+        Storage(cart, "$tool_cart", 6, 3).m_wagon = cart.GetComponent<Vagon>();
         GameObject ship = c.Make("Karve", null, new Vector3(2.5f, 1f, 8f), LayerMask.NameToLayer("vehicle"), typeof(Ship));
         GameObject hold = Child(ship, "piece_chest");
         hold.AddComponent<Piece>().m_name = "$piece_chest";

@@ -45,9 +45,10 @@ public class ItemDrop : MonoBehaviour, Hoverable
     public string GetHoverText() => Localization.instance.Localize(m_itemData.m_shared.m_name) + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "");
     public string GetHoverName() => m_itemData.m_shared.m_name;
 
-    /// <summary>Puts a pickable stack of the item on the ground.</summary>
+    /// <summary>Puts a pickable stack of the item on the ground below the point.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
+        if (Physics.Raycast(position, Vector3.down, out RaycastHit ground, 10f, LayerMask.GetMask("terrain", "piece"))) position = ground.point;
         ItemDrop drop = Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
         drop.m_itemData = item.Clone();
         drop.m_itemData.m_stack = amount;

@@ -32,6 +32,9 @@ public class Game : MonoBehaviour
         foreach (GameObject go in GameObject.Live.Where(g => g.transform.parent == null).ToList()) Destroy(go);
         Output.Clear();
         Time.time = 0f;
+        // The engine's worker threads: work handed to other threads must not wait behind a frame loop
+        // that itself runs on a pool thread (as under a test runner).
+        System.Threading.ThreadPool.SetMinThreads(Math.Max(8, Environment.ProcessorCount * 2), 8);
         Chainloader.Load(gameFolder, plugins);
 
         Localization.Create("English");
