@@ -26,7 +26,6 @@ namespace BepInEx
         public static string GameRootPath { get; private set; } = ".";
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 
         internal static void SetGameRoot(string folder)
         {
@@ -73,7 +72,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
 
         void Log(string level, object data)
         {

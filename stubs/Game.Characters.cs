@@ -8,7 +8,6 @@ using UnityEngine;
 public class HitData
 {
     public float m_damage;
-    public Character m_attacker;
     public float GetTotalDamage() => m_damage;
 }
 
@@ -287,7 +286,7 @@ public class MonsterAI : BaseAI
         if (MoveTo(dt, target.transform.position, 1.5f, true) && m_attackTimer <= 0f)
         {
             m_attackTimer = 1.5f;
-            target.Damage(new HitData { m_damage = m_attackDamage, m_attacker = m_character });
+            target.Damage(new HitData { m_damage = m_attackDamage });
         }
         return true;
     }

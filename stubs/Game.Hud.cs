@@ -99,7 +99,6 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
     }
 
@@ -146,7 +145,7 @@ public class Terminal : MonoBehaviour
         string[] args = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (args.Length == 0) return;
         if (commands.TryGetValue(args[0].ToLowerInvariant(), out ConsoleCommand c))
-            c.Run(new ConsoleEventArgs { Args = args, FullLine = text, Context = this });
+            c.Run(new ConsoleEventArgs { Args = args, Context = this });
         else AddString("Unknown command " + args[0]);
     }
 }

@@ -72,8 +72,6 @@ public class ItemDrop : MonoBehaviour, Hoverable
             public string m_name = "";
             public ItemType m_itemType = ItemType.Misc;
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
-            public float m_damage;
             public PieceTable m_buildPieces;
         }
 

@@ -27,10 +27,7 @@ public static class Utils
     public static long GenerateUID() => Rng.NextInt64(long.MinValue, long.MaxValue);
 }
 
-public readonly record struct ZDOID(long UserID, uint ID)
-{
-    public static readonly ZDOID None = new ZDOID(0, 0);
-}
+public readonly record struct ZDOID(long UserID, uint ID);
 
 public class ZDO
 {
@@ -43,7 +40,6 @@ public class ZDO
     public int GetPrefab() => m_prefab;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 p) => m_position = p;
-    public long GetOwner() => m_owner;
     public void SetOwner(long owner) => m_owner = owner;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 
@@ -111,12 +107,8 @@ public class ZPackage
     }
 
     public void Write(int v) => m_writer.Write(v);
-    public void Write(long v) => m_writer.Write(v);
-    public void Write(bool v) => m_writer.Write(v);
     public void Write(string v) => m_writer.Write(v);
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
     public byte[] GetArray() => m_stream.ToArray();
 }

@@ -224,7 +224,7 @@ public class Game : MonoBehaviour
     {
         Character c = Nearest<Character>(x, z);
         if (c == null) { Print("Nobody there"); return; }
-        c.Damage(new HitData { m_damage = damage, m_attacker = Me });
+        c.Damage(new HitData { m_damage = damage });
         Print(Localization.instance.Localize(c.m_name) + (c ? " health " + c.GetHealth() : " died"));
     }
 

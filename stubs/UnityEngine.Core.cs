@@ -232,7 +232,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> Children = new List<Transform>();
         Transform m_parent;
@@ -243,9 +243,6 @@ namespace UnityEngine
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
         public Transform root => m_parent == null ? this : m_parent.root;
-        public int childCount => Children.Count;
-        public Transform GetChild(int i) => Children[i];
-        public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
 
         public Vector3 position
         {
@@ -311,17 +308,9 @@ namespace UnityEngine
     {
         public static float time;
         public static float deltaTime = 0.05f;
-        public static float fixedDeltaTime = 0.05f;
     }
 
     public class Logger { }
-
-    public static class Debug
-    {
-        public static void Log(object o) => Console.WriteLine(o);
-        public static void LogWarning(object o) => Console.WriteLine(o);
-        public static void LogError(object o) => Console.Error.WriteLine(o);
-    }
 
     /// <summary>
     /// Instantiate as Unity does it: every component made anew (its field initialisers run), public and

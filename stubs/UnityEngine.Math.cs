@@ -11,8 +11,6 @@ namespace UnityEngine
         public static Vector2 zero => new Vector2(0f, 0f);
         public float magnitude => MathF.Sqrt(x * x + y * y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public override string ToString() => $"({x.ToString("F2", CultureInfo.InvariantCulture)}, {y.ToString("F2", CultureInfo.InvariantCulture)})";
     }
 
@@ -39,13 +37,6 @@ namespace UnityEngine
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
-        public static Vector3 MoveTowards(Vector3 from, Vector3 to, float step)
-        {
-            Vector3 d = to - from;
-            float m = d.magnitude;
-            return m <= step || m < 1e-6f ? to : from + d / m * step;
-        }
-
         public float this[int i]
         {
             get => i == 0 ? x : i == 1 ? y : z;
@@ -91,8 +82,6 @@ namespace UnityEngine
             return Axis(Vector3.up, ey) * Axis(Vector3.right, ex) * Axis(Vector3.forward, ez);
         }
 
-        public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
-
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
         public static Quaternion LookRotation(Vector3 forward)
@@ -124,8 +113,6 @@ namespace UnityEngine
             return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
         }
 
-        public Vector3 eulerAngles => new Vector3(0f, (MathF.Atan2((this * Vector3.forward).x, (this * Vector3.forward).z) * Mathf.Rad2Deg + 360f) % 360f, 0f);
-
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
             a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
@@ -144,7 +131,6 @@ namespace UnityEngine
     {
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
-        public const float Infinity = float.PositiveInfinity;
         public static float Abs(float v) => MathF.Abs(v);
         public static int Abs(int v) => Math.Abs(v);
         public static float Sqrt(float v) => MathF.Sqrt(v);
@@ -159,7 +145,6 @@ namespace UnityEngine
         public static int RoundToInt(float v) => (int)MathF.Round(v, MidpointRounding.ToEven);
         public static int FloorToInt(float v) => (int)MathF.Floor(v);
         public static int CeilToInt(float v) => (int)MathF.Ceiling(v);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     }
 
     public struct Bounds
@@ -204,6 +189,5 @@ namespace UnityEngine
     {
         static readonly System.Random Rng = new System.Random(1);
         public static float Range(float min, float max) => min + (float)Rng.NextDouble() * (max - min);
-        public static int Range(int min, int max) => Rng.Next(min, max);
     }
 }

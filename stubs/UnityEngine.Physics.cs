@@ -40,7 +40,6 @@ namespace UnityEngine
         public bool enabled = true;
         public bool isTrigger;
         public abstract Bounds bounds { get; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
 
     public class BoxCollider : Collider
@@ -53,7 +52,6 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 linearVelocity;
-        public bool isKinematic;
         public Vector3 position { get => transform.position; set => transform.position = value; }
     }
 

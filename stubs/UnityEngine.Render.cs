@@ -86,11 +86,7 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
-            => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite();
     }
 
     /// <summary>A renderer only has bounds here: a box of the given local size around its transform.</summary>
@@ -120,7 +116,6 @@ namespace UnityEngine.Events
     {
         readonly List<Action> m_calls = new List<Action>();
         public void AddListener(Action call) => m_calls.Add(call);
-        public void RemoveAllListeners() => m_calls.Clear();
         public void Invoke() { foreach (Action a in m_calls.ToArray()) a(); }
     }
 }
@@ -130,7 +125,6 @@ namespace UnityEngine.UI
     public class Graphic : MonoBehaviour
     {
         public bool raycastTarget = true;
-        public Color color = new Color(1f, 1f, 1f);
     }
 
     public class Image : Graphic
