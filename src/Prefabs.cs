@@ -187,7 +187,7 @@ internal static class Prefabs
         piece.m_name       = "$piece_dvergrpaymentchest";
         piece.m_description = "$piece_dvergrpaymentchest_desc";
         piece.m_category   = Piece.PieceCategory.Misc;
-        piece.m_usage      = Piece.UsageTagFlags.Detachment | Piece.UsageTagFlags.HideFromHammerUI;
+        piece.m_usage      = Piece.UsageTagFlags.Detachment;
         piece.m_canBeRemoved = true;
 
         /* Borrow the vanilla chest's icon when the clone has none. */

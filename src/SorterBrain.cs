@@ -374,6 +374,7 @@ namespace DvergrSorter
             _noRoom.Clear();
             _givenUp.Clear();
             _fruitless.Clear();
+            _replanned = false;
             // A quiet rescan with nothing to do returns without logging, saying anything or
             // building a grid.
             if (quiet && _plan.Tasks.Count == 0)

@@ -130,11 +130,11 @@ public class Game : MonoBehaviour
         return go;
     }
 
-    /// <summary>A piece from the hammer: its station near, its cost taken from the player's inventory.</summary>
+    /// <summary>A piece the hammer menu shows: its station near, its cost taken from the player's inventory.</summary>
     public static GameObject Build(string prefab, float x, float z, float angle = 0f)
     {
         PieceTable table = Me.GetInventory().GetAllItems().Select(i => i.m_shared.m_buildPieces).FirstOrDefault(t => t != null);
-        Piece piece = table == null ? null : ObjectDB.instance.BuildPieces(table).FirstOrDefault(p => p.name == prefab);
+        Piece piece = table == null ? null : ObjectDB.instance.BuildPieces(table).FirstOrDefault(p => p.name == prefab && (p.m_usage & Piece.UsageTagFlags.HideFromHammerUI) == 0);
         if (piece == null) { Print("The hammer has no " + prefab); return null; }
         if (piece.m_craftingStation != null && !CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, At(x, z)))
         {

@@ -197,6 +197,27 @@ public class DvergrTests
     }
 
     [Fact]
+    public void ADvergrStuckOnItsPathReplansInEveryJob()
+    {
+        World.Start();
+        World.PaymentChest(0, 4, 10);
+        World.Chest(0, 20, ("Wood", 30));
+        World.Chest(0, -10, ("Stone", 40));
+        for (int job = 1; job <= 2; job++)
+        {
+            Game.Fill(0, 20, new[] { ("Stone", 10) });
+            Game.Fill(0, -10, new[] { ("Wood", 5) });
+            Game.Output.Clear();
+            Game.Interact(0, 4);
+            Assert.True(World.RunUntil(() => World.Shown("Walk grid:"), 30));
+            GameObject[] walls = { Game.Spawn("wood_wall", -2, 12), Game.Spawn("wood_wall", 0, 12), Game.Spawn("wood_wall", 2, 12) };
+            Assert.True(World.RunUntil(() => World.Shown("Dvergr Tidier: Done!"), 120));
+            Assert.True(World.Shown("re-planning") && World.Shown("Done! Moved 2 stacks."), "job " + job);
+            foreach (GameObject wall in walls) ZNetScene.instance.Destroy(wall);
+        }
+    }
+
+    [Fact]
     public void ADvergrWhosePaymentChestIsGoneLeavesAndPutsItsLoadAway()
     {
         World.Start();
