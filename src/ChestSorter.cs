@@ -111,7 +111,7 @@ internal static class ChestSorter
         foreach (Container c in chests.Where(ChestLock.IsLocked))
         {
             plan.Locked.Add(c);
-            plan.Owner[c] = "#locked";
+            plan.Owner[c] = SortPlan.LockedOwner;
             // Each filter item gets its own "=" home, so later counting excludes those items from
             // group planning.
             foreach (string id in ChestLock.Filter(c)) AddHome(plan, "=" + id, c);

@@ -88,7 +88,7 @@ internal static class Patches
             if (brain == null || !brain.IsCarryingVisibly) return;  // nothing to tell apart
 
             // Localization resolves the $ tokens in this line, including the key-binding token.
-            var line = Localization.L("[<color=yellow><b>$KEY_Use</b></color>] $dsort_take " + brain.CarryLabel);
+            var line = Localization.L("[<color=yellow><b>$KEY_Use</b></color>] " + Localization.Take + " " + brain.CarryLabel);
             // Appended on a new line so the game's own hover text is kept.
             __result = string.IsNullOrEmpty(__result) ? line : __result + "\n" + line;
         }

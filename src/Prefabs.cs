@@ -144,8 +144,8 @@ internal static class Prefabs
         bellObj.AddComponent<SortingBell>().IsLegacyBell = true;
 
         var piece      = bellObj.GetComponent<Piece>();
-        piece.m_name       = "$piece_dvergrsortingbell";
-        piece.m_description = "$piece_dvergrsortingbell_desc";
+        piece.m_name       = Localization.BellName;
+        piece.m_description = Localization.BellDesc;
         piece.m_category   = Piece.PieceCategory.Misc;
         // Hidden from the hammer, so the bell is only obtainable through other means, not built by
         // the player.
@@ -184,8 +184,8 @@ internal static class Prefabs
         // Icon and placement data always come from the vanilla wood chest, even when the look
         // comes from another prefab.
         var look0      = source != null ? source.GetComponent<Piece>() : null;
-        piece.m_name       = "$piece_dvergrpaymentchest";
-        piece.m_description = "$piece_dvergrpaymentchest_desc";
+        piece.m_name       = Localization.ChestName;
+        piece.m_description = Localization.ChestDesc;
         piece.m_category   = Piece.PieceCategory.Misc;
         piece.m_usage      = Piece.UsageTagFlags.Detachment;
         piece.m_canBeRemoved = true;
@@ -216,7 +216,7 @@ internal static class Prefabs
 
         // Character is not null-checked here; the donor is assumed to have one.
         var diener = Clone(source, DvergrPrefab);
-        diener.GetComponent<Character>().m_name = "$npc_dvergrsorter";
+        diener.GetComponent<Character>().m_name = Localization.DvergrName;
 
         var ai = diener.GetComponent<MonsterAI>();
         if (ai == null)

@@ -173,8 +173,8 @@ namespace DvergrSorter
         internal void Bind(SortingBell bell, Vector3 home)
         {
             ZDO zdo = _nview.GetZDO();
-            zdo.Set("dsort_key", Links.NewKey());
-            zdo.Set("dsort_chestkey", bell.Key);
+            zdo.Set(Links.Key, Links.NewKey());
+            zdo.Set(Links.ChestKey, bell.Key);
             zdo.Set(ZdoHome, home);
         }
 
@@ -183,10 +183,10 @@ namespace DvergrSorter
             if (OwnKey != 0 && ChestKey == bell.Key) return;
             if (!_nview.IsOwner()) _nview.ClaimOwnership();
             ZDO zdo = _nview.GetZDO();
-            if (OwnKey == 0) zdo.Set("dsort_key", Links.NewKey());
+            if (OwnKey == 0) zdo.Set(Links.Key, Links.NewKey());
             if (ChestKey != bell.Key)
             {
-                zdo.Set("dsort_chestkey", bell.Key);
+                zdo.Set(Links.ChestKey, bell.Key);
                 DvergrSorterPlugin.Log.LogInfo(string.Format("Dvergr at {0} bound to the payment chest at {1}",
                     transform.position, bell.transform.position));
             }
@@ -261,9 +261,9 @@ namespace DvergrSorter
 
         internal ZDOID Id => _nview.GetZDO().m_uid;
 
-        internal long OwnKey => _nview.GetZDO().GetLong("dsort_key", 0L);
+        internal long OwnKey => _nview.GetZDO().GetLong(Links.Key, 0L);
 
-        internal long ChestKey => _nview.GetZDO().GetLong("dsort_chestkey", 0L);
+        internal long ChestKey => _nview.GetZDO().GetLong(Links.ChestKey, 0L);
 
         /// <summary>
         /// Takes ownership first so the carry, lid and destroy changes are made by the peer allowed
@@ -324,7 +324,7 @@ namespace DvergrSorter
             Dictionary<string, string> homes = LoadHomes();
             foreach (KeyValuePair<Container, string> owner in _plan.Owner)
             {
-                if (owner.Value == "#locked") homes.Remove(ReachCache.Id(owner.Key));
+                if (owner.Value == SortPlan.LockedOwner) homes.Remove(ReachCache.Id(owner.Key));
                 else homes[ReachCache.Id(owner.Key)] = owner.Value;
             }
             _nview.GetZDO().Set(ZdoHomes, string.Join("\n", homes.Select(kv => kv.Key + "\t" + kv.Value)));
@@ -1667,16 +1667,16 @@ namespace DvergrSorter
             if (key == 0)
             {
                 if (!SortingBell.AnyPaymentChestNear(transform.position)
-                    && !Links.AnyZdoNear("DvergrPaymentChest", transform.position, radius))
+                    && !Links.AnyZdoNear(Prefabs.ChestPrefab, transform.position, radius))
                     return "not bound to any payment chest";
                 return null;
             }
             SortingBell bell = FindBell();
             // If the chest isn't loaded, its stored data is looked up instead, so a chest out of
             // range doesn't count as gone.
-            ZDO zdo = bell != null ? bell.Zdo : Links.FindZdo("DvergrPaymentChest", key);
+            ZDO zdo = bell != null ? bell.Zdo : Links.FindZdo(Prefabs.ChestPrefab, key);
             if (zdo == null) return "its payment chest is gone";
-            long dvergrKey = zdo.GetLong("dsort_dvergrkey", 0L);
+            long dvergrKey = zdo.GetLong(Links.DvergrKey, 0L);
             if (dvergrKey != 0 && dvergrKey != OwnKey) return "its payment chest has a newer dvergr";
             return null;
         }
