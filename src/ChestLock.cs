@@ -132,10 +132,10 @@ namespace DvergrSorter
                     bool arc = y >= top && d <= 9f && d >= 6f;
                     // Left leg runs x=7..9 from y=15 up to the arc; when unlocked it is 6 pixels
                     // taller.
-                    bool leg = x >= cx - 9 && x < cx - 6 && y >= 15 && y < top;
+                    bool leftLeg = x >= cx - 9 && x < cx - 6 && y >= 15 && y < top;
                     // Only the closed padlock gets a right leg; its absence leaves the open side.
-                    bool open = x >= cx + 6 && x < cx + 9 && y >= 15 && y < top && locked;   // closed padlock only
-                    if (arc || leg || open) Put(x, y, dark);
+                    bool rightLeg = x >= cx + 6 && x < cx + 9 && y >= 15 && y < top && locked;   // closed padlock only
+                    if (arc || leftLeg || rightLeg) Put(x, y, dark);
                 }
             }
 
@@ -150,13 +150,13 @@ namespace DvergrSorter
                     Put(x, y, rim ? dark : body);
                 }
             }
-            for (int x = 9; x <= 13; x++)    // keyhole circle
-                for (int y = 14; y <= 17; y++)
-                    if ((y - 15.5f) * (y - 15.5f) + (x - 11f) * (x - 11f) <= 4.5f)
-                        Put(y, x, key);
-            for (int x = 5; x <= 9; x++)     // keyhole slot
-                for (int y = 15; y <= 16; y++)
-                    Put(y, x, key);
+            for (int y = 9; y <= 13; y++)    // keyhole circle
+                for (int x = 14; x <= 17; x++)
+                    if ((x - 15.5f) * (x - 15.5f) + (y - 11f) * (y - 11f) <= 4.5f)
+                        Put(x, y, key);
+            for (int y = 5; y <= 9; y++)     // keyhole slot
+                for (int x = 15; x <= 16; x++)
+                    Put(x, y, key);
 
             tex.SetPixels(px);
             tex.Apply();
@@ -176,12 +176,12 @@ namespace DvergrSorter
         /// </summary>
         private static string Icon(params string[] names)
         {
-            var stack = TMP_Settings.defaultSpriteAsset;
-            if (stack == null) return null;
+            var defaultAsset = TMP_Settings.defaultSpriteAsset;
+            if (defaultAsset == null) return null;
 
-            var assets = new List<TMP_SpriteAsset> { stack };
-            if (stack.fallbackSpriteAssets != null)
-                assets.AddRange(stack.fallbackSpriteAssets.Where(a => a != null));
+            var assets = new List<TMP_SpriteAsset> { defaultAsset };
+            if (defaultAsset.fallbackSpriteAssets != null)
+                assets.AddRange(defaultAsset.fallbackSpriteAssets.Where(a => a != null));
 
             foreach (string name in names)
                 if (assets.Any(a => a.GetSpriteIndexFromName(name) >= 0))
