@@ -183,7 +183,7 @@ internal static class Prefabs
         var piece      = obj.GetComponent<Piece>() ?? obj.AddComponent<Piece>();
         // Icon and placement data always come from the vanilla wood chest, even when the look
         // comes from another prefab.
-        var look0      = source != null ? source.GetComponent<Piece>() : null;
+        var vanillaPiece = source != null ? source.GetComponent<Piece>() : null;
         piece.m_name       = Localization.ChestName;
         piece.m_description = Localization.ChestDesc;
         piece.m_category   = Piece.PieceCategory.Misc;
@@ -191,14 +191,14 @@ internal static class Prefabs
         piece.m_canBeRemoved = true;
 
         /* Borrow the vanilla chest's icon when the clone has none. */
-        if (piece.m_icon == null && look0 != null) piece.m_icon = look0.m_icon;
+        if (piece.m_icon == null && vanillaPiece != null) piece.m_icon = vanillaPiece.m_icon;
 
         /* The place effect and ground-support setup of the vanilla chest. */
-        if (look0 != null)
+        if (vanillaPiece != null)
         {
-            piece.m_placeEffect = look0.m_placeEffect;
-            piece.m_groundPiece = look0.m_groundPiece;
-            piece.m_groundOnly  = look0.m_groundOnly;
+            piece.m_placeEffect = vanillaPiece.m_placeEffect;
+            piece.m_groundPiece = vanillaPiece.m_groundPiece;
+            piece.m_groundOnly  = vanillaPiece.m_groundOnly;
         }
 
         obj.AddComponent<SortingBell>();
@@ -215,13 +215,13 @@ internal static class Prefabs
         if (source == null) { Log.LogError("Vanilla prefab 'Dverger' not found"); return null; }
 
         // Character is not null-checked here; the donor is assumed to have one.
-        var diener = Clone(source, DvergrPrefab);
-        diener.GetComponent<Character>().m_name = Localization.DvergrName;
+        var dvergr = Clone(source, DvergrPrefab);
+        dvergr.GetComponent<Character>().m_name = Localization.DvergrName;
 
-        var ai = diener.GetComponent<MonsterAI>();
+        var ai = dvergr.GetComponent<MonsterAI>();
         if (ai == null)
         {
-            Log.LogError($"'Dverger' has no MonsterAI ({string.Join(",", diener.GetComponents<Component>().Select(c => c.GetType().Name))})");
+            Log.LogError($"'Dverger' has no MonsterAI ({string.Join(",", dvergr.GetComponents<Component>().Select(c => c.GetType().Name))})");
             return null;
         }
         ai.m_sleeping            = false;
@@ -233,12 +233,12 @@ internal static class Prefabs
 
         // Removed from children too, so nothing is dropped on death and no lines are spoken.
         foreach (var type in new[] { typeof(CharacterDrop), typeof(NpcTalk) })
-            foreach (var component in diener.GetComponentsInChildren(type, true))
+            foreach (var component in dvergr.GetComponentsInChildren(type, true))
                 UnityEngine.Object.DestroyImmediate(component);
 
-        diener.AddComponent<SorterBrain>();
+        dvergr.AddComponent<SorterBrain>();
         Log.LogInfo("Created DvergrSorter_Dvergr");
-        return diener;
+        return dvergr;
     }
 
     /* ------------------------ Recipe & hammer ------------------------ */
