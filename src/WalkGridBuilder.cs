@@ -144,8 +144,8 @@ internal class WalkGridBuilder : IDisposable
         // Stage 1: one downward ray per cell, with up to MaxRayHits hits each so that
         // every surface stacked in a cell is seen.
 
-        var size = _size * _size;
-        var rays = new RaycastCommand[size];
+        var cellCount = _size * _size;
+        var rays = new RaycastCommand[cellCount];
         var top = center.y + 10f;
         for (var cz = 0; cz < _size; cz++)
         {
@@ -158,7 +158,7 @@ internal class WalkGridBuilder : IDisposable
         }
 
         _rayCmds = new NativeArray<RaycastCommand>(rays, Allocator.Persistent);
-        _rayHits = new NativeArray<RaycastHit>(size * MaxRayHits, Allocator.Persistent);
+        _rayHits = new NativeArray<RaycastHit>(cellCount * MaxRayHits, Allocator.Persistent);
         // 64 commands per job batch; MaxRayHits gives each ray its own block of eight result
         // slots, read back by cell index.
         _job = RaycastCommand.ScheduleBatch(_rayCmds, _rayHits, 64, MaxRayHits);
