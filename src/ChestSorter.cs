@@ -255,7 +255,7 @@ internal static class ChestSorter
     {
         SortPlan plan = Plan(chests, saved);
         int moved = 0;
-        foreach (SortTask t in plan.Tasks) moved += ChestSorter.Execute(plan, t, dryRunLog);
+        foreach (SortTask t in plan.Tasks) moved += Execute(plan, t, dryRunLog);
         return (moved, plan.Tasks.Count);
     }
 
@@ -318,7 +318,7 @@ internal static class ChestSorter
         if (!plan.Homes.TryGetValue(HomeKey(plan, item), out List<Container> homes)) return 0;
         int room = homes.Where(h => h != null && (usable == null || usable(h))).Sum(h => MaxFit(h.GetInventory(), item));
         if (carry == null) return room;
-        ChestSorter.Key key = KeyOf(item);
+        Key key = KeyOf(item);
         int held = carry.GetAllItems().Where(i => KeyOf(i).Equals(key)).Sum(i => i.m_stack);
         // Room is reduced by what is already carried of the same key and clamped at zero. Example:
         // 40 free, 55 carried gives 0.

@@ -78,7 +78,7 @@ namespace DvergrSorter
 			// write time.
 			EnsureLoaded();
 			string name = item.m_shared.m_name ?? "";
-			string key = name + "|" + ((int)item.m_shared.m_itemType);
+			string key = name + "|" + (int)item.m_shared.m_itemType;
 			if (_cache.TryGetValue(key, out string? g)) return g;
 
 			// "$item_wood" becomes "wood", other '$' names only lose the leading '$', and names

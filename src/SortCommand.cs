@@ -134,7 +134,7 @@ namespace DvergrSorter
             // perform the moves.
             List<string> descriptions = plan ? new List<string>() : null;
             // In plan mode "moved" is ignored and only the planned carry count is shown.
-            var (moved, trips) = ChestSorter.SortInstant(containers, plan ? descriptions : null, helper?.LoadHomes());
+            var (moved, trips) = ChestSorter.SortInstant(containers, descriptions, helper?.LoadHomes());
 
             if (plan)
             {

@@ -431,7 +431,7 @@ namespace DvergrSorter
         /// The instance ID is unique only during this session, which is enough because _noRoom is
         /// cleared per job.
         /// </summary>
-        static string NoRoomKey(string group, Container c) => group + "@" + c.GetInstanceID().ToString();
+        static string NoRoomKey(string group, Container c) => group + "@" + c.GetInstanceID();
 
         string GroupOf(ItemDrop.ItemData item) => ChestSorter.HomeKey(_plan, item);
 
