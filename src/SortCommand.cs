@@ -10,7 +10,7 @@ namespace DvergrSorter
     internal static class SortCommand
     {
         // dsort — sorts chests around the player without any dvergr
-        private static void Run(string arg, Terminal context, string args2 = null)
+        private static void Run(string arg, Terminal context, string arg2 = null)
         {
             Player player = Player.m_localPlayer;
             if (player == null) { Print(context, "No local player"); return; }
@@ -18,7 +18,7 @@ namespace DvergrSorter
             if (arg == "cleanup")
             {
                 // "cleanup all" keeps only the dvergr of the bell nearest to the player
-                bool all = args2 == "all";
+                bool all = arg2 == "all";
 
                 List<SorterBrain> dvergr = Object.FindObjectsByType<SorterBrain>(FindObjectsSortMode.None)
                     .Where(b => b.IsValid).ToList();
